@@ -15,7 +15,7 @@ internal sealed class WindowsSetup : Form
     private const string Version = "261105.2010";
     private const string Product = "sound-buildup-win-x64";
     private const string CpuProduct = "sound-buildup-win-cpu-x64";
-    private const string BaseUrl = "https://sound-buildup.example/api/members/sound-buildup/";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SOUND_BUILDUP_BASE_URL") ?? "https://sound-buildup.example/api/members/sound-buildup/";
     private string codeProduct;
     readonly TextBox email = new TextBox();
     readonly TextBox code = new TextBox();
