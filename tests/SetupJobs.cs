@@ -9,8 +9,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 // Starts the members server stand-in, then the setup program through its own Main on a thread of its
 // own, and drives that window as a person would.
 public sealed class SetupWindow : IDisposable
