@@ -15,6 +15,7 @@ using System.Web.Script.Serialization;
 internal static class MembersServer
 {
     const string Api = "/api/members/sound-buildup/";
+    const string Install = Api + "install/";
 
     static void Main(string[] args)
     {
@@ -40,24 +41,28 @@ internal static class MembersServer
                 if (context.Request.HttpMethod != "POST" || email == null) Answer(response, 400, "{\"error\":\"request\"}");
                 else if (path == Api + "send-code" && body.TryGetValue("product", out product))
                 {
-                    if (!members.Contains(email)) { Answer(response, 403, "{\"error\":\"registration_required\"}"); continue; }
-                    code = SixDigits();
-                    codes[email + "\n" + product] = code;
-                    Console.WriteLine(email + " " + code);
-                    Answer(response, 200, "{}");
+                    if (!members.Contains(email)) Answer(response, 403, "{\"error\":\"registration_required\"}");
+                    else
+                    {
+                        code = SixDigits();
+                        codes[email + "\n" + product] = code;
+                        Console.WriteLine(email + " " + code);
+                        Answer(response, 200, "{}");
+                    }
                 }
-                else if (path.StartsWith(Api + "install/", StringComparison.Ordinal))
+                else if (path.StartsWith(Install, StringComparison.Ordinal))
                 {
-                    product = path.Substring((Api + "install/").Length);
+                    product = path.Substring(Install.Length);
                     string sent;
                     if (!codes.TryGetValue(email + "\n" + product, out sent) || !body.TryGetValue("code", out code) || code != sent)
-                    { Answer(response, 401, "{\"error\":\"code\"}"); continue; }
-                    using (var payload = File.OpenRead(Path.Combine(payloads, product + ".zip")))
-                    {
-                        response.ContentType = "application/zip";
-                        response.ContentLength64 = payload.Length;
-                        payload.CopyTo(response.OutputStream);
-                    }
+                        Answer(response, 401, "{\"error\":\"code\"}");
+                    else
+                        using (var payload = File.OpenRead(Path.Combine(payloads, product + ".zip")))
+                        {
+                            response.ContentType = "application/zip";
+                            response.ContentLength64 = payload.Length;
+                            payload.CopyTo(response.OutputStream);
+                        }
                 }
                 else Answer(response, 404, "{\"error\":\"not_found\"}");
             }
