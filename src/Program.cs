@@ -39,7 +39,7 @@ internal sealed class WindowsSetup : Form
         StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
-        var title = new Label { Text = "AI Sound Build-up 261105.2010", Font = new System.Drawing.Font(Font.FontFamily, 16, System.Drawing.FontStyle.Bold) };
+        var title = new Label { Text = "AI Sound Build-up " + Version, Font = new System.Drawing.Font(Font.FontFamily, 16, System.Drawing.FontStyle.Bold) };
         title.SetBounds(20, 18, 500, 32);
         var emailLabel = new Label { Text = "가입 이메일" };
         emailLabel.SetBounds(20, 64, 110, 25);
